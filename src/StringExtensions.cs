@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DrabeRia.ExpressionHelpers {
     internal static class StringExtensions {
-        public static string SplitAndGetFirst(this string input, char toSplit) {
+        public static string SplitAndGetFirst(this string input, char toSplit = ' ') {
             if (input is null)
                 return null;
 

@@ -13,11 +13,11 @@ namespace DrabeRia.ExpressionHelpers {
             return type.Name != typeof(Nullable<>).Name ? type : type.GenericTypeArguments.First();
         }
 
-        public static bool TypeMatch(Type left, Type right){
+        public static bool TypeMatch(this Type left, Type right){
             return left == right || left.IsInstanceOfType(right) || left.GetInterfaces().Contains(right);
         }
 
-        public static IEnumerable<Expression> ChangeArrayType(Expression[] arguments, System.Reflection.MethodInfo methodInfo ) {
+        public static IEnumerable<Expression> ChangeArrayType(this Expression[] arguments, System.Reflection.MethodInfo methodInfo ) {
             // Arity must match exactly; optional and params parameters are not expanded.
             if (arguments.Length != methodInfo.GetParameters().Length)
                 throw new ArgumentException();

@@ -15,7 +15,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization.MemberResolution {
         /// Non-public and static members are searched as well, so the match covers more than the
         /// public surface.
         /// </summary>
-        public static bool CheckIsMemberProperty( string value , System.Type forType ) {
+        public static bool CheckIsMemberProperty( this string value , System.Type forType ) {
             return forType.GetMembers( System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic |
                                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static )
                           .Any( x => x.Name == value );
