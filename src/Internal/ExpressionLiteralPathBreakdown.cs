@@ -16,6 +16,8 @@ namespace DrabeRia.ExpressionHelpers.Internal
                 return Expression.Constant(expressionRoot.ExpressionOrganizer.GetValue(memberOrMethod));
             if (memberOrMethod == "null")
                 return Expression.Constant(null);
+            if (memberOrMethod == "this")
+                return expression;
 
             string[] splitArray = memberOrMethod.Split('.');
             bool flag = false;

@@ -61,7 +61,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization
         {
             // When the first segment is not a member of the parameter type, it must name a known
             // type, otherwise the text is rejected.
-            if (!methodText.Split('.')[0].CheckIsMemberProperty(expressionRoot.ParameterExpression.Type))
+            if (methodText.Split('.')[0] != "this" && !methodText.Split('.')[0].CheckIsMemberProperty(expressionRoot.ParameterExpression.Type))
             {
                 var type = StaticTypeHelpers.TryFindMatchingTypeByName(methodText.Split('.')[0]);
                 if (type == null)
