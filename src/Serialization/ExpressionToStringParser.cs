@@ -132,9 +132,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization
                     // Convert Method calls that resolve to strings into constants. 
                     // float.Parse is not supported for serialization but method returns a constant. Should be safe. 
                     var val = Expression.Lambda(methodExpression).Compile().DynamicInvoke();
-                    // The first dotted segment is dropped because the parameter or type prefix was
-                    // already removed from Result.
-                    Result = Result.Replace(string.Join(".", methodExpression.ToString().Split('.').Skip(1)), $"'{val.ToString().Trim('"')}'");
+                    Result = Result.Replace(methodExpression.ToString(), $"'{val.ToString().Trim('"')}'");
                 }
                 catch
                 {
