@@ -134,8 +134,8 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
                 }
             }
 
-            // A bracket group comes back as a LambdaExpression, which Combine unwraps; a query
-            // that is only one group keeps that lambda as its body.
+            // A bracket group comes back as a LambdaExpression, which Combine unwraps, also when it
+            // is the first or only fragment.
             LambdaExpression bracketedExpression = Expression.Lambda( baseExpression ,
                                                                       new[] { (ParameterExpression)expressionRoot.ParameterExpression } );
 
@@ -283,14 +283,14 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
         }
 
         /// <summary>
-        /// The first fragment has no left operand and is returned as is; after that, a missing or
-        /// unknown connector throws.
+        /// The first fragment has no left operand and is returned unwrapped; after that, a missing
+        /// or unknown connector throws.
         /// </summary>
         private static Expression Combine( Expression baseExpression ,
                                            Expression toAppend ,
                                            BinaryConditionType? leftConditional ) {
             if ( baseExpression == null ) {
-                return toAppend;
+                return ReducePossibleLambda( toAppend );
             }
 
             Expression returnValue = leftConditional switch {
