@@ -249,10 +249,10 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             string constant = StringExtensions.SplitAndGetFirst( safeToProcess );
             safeToProcess = safeToProcess.TakeFromStart( constant );
 
-            // If any of the three tokens is missing, the original string is returned untouched so
-            // the method check can try it.
+            // If any of the three tokens is missing, or the middle one is and/or, the original
+            // string is returned untouched so the method check can try it.
             if ( string.IsNullOrWhiteSpace( expressionPrefix ) || string.IsNullOrWhiteSpace( equalityTest ) ||
-                 string.IsNullOrWhiteSpace( constant ) ) {
+                 string.IsNullOrWhiteSpace( constant ) || CheckLeftConditional( equalityTest ).conditionType != null ) {
                 return (binaryExpression: null , leftOverString: toProcess);
             }
 
