@@ -28,16 +28,19 @@ namespace DrabeRia.ExpressionHelpers {
 
             return arguments.Select((x, i) => {
                 //We have to do the constant extraction now because expressions can be flexable with some types
+                // Only convertible values are changed; null and other values are kept as they are.
+                // Each is typed as the declared parameter, which throws when it does not fit.
                 if (x is ConstantExpression constant) {
                     return Expression.Constant(
 
-                        Convert.ChangeType(constant.Value, methodParameters[i])
+                        constant.Value is IConvertible ? Convert.ChangeType(constant.Value, methodParameters[i]) : constant.Value,
+                        methodInfo.GetParameters().ElementAt(i).ParameterType
                     );
                 }
 
                 // Compared against both the unwrapped and the declared type so a nullable argument
                 // still matches a nullable parameter.
-                if (x.Type == methodParameters[i] || x.Type == methodInfo.GetParameters().ElementAt(i).ParameterType || x.Type.IsAssignableFrom(methodParameters[i])) {
+                if (x.Type == methodParameters[i] || x.Type == methodInfo.GetParameters().ElementAt(i).ParameterType || methodParameters[i].IsAssignableFrom(x.Type)) {
                     return x;
                 }
 
@@ -45,7 +48,7 @@ namespace DrabeRia.ExpressionHelpers {
                 if (TryMatchEnumerableParameter(methodParameters[i], x))
                     return x;
 
-                //This is for a lambda that is to be compiled.
+                //This is for a lambda that is passed on as an expression tree.
                 if (TryMatchExpressionParameter(methodParameters[i], x, out var match))
                     return match;
 
@@ -62,8 +65,8 @@ namespace DrabeRia.ExpressionHelpers {
         }
 
         private static bool TryMatchExpressionParameter(Type methodParameter, Expression argument, out Expression match) {
-            // Compares the body's node class, not its result type, against the parameter type.
-            match = argument is LambdaExpression lambda && lambda.Body.GetType() == methodParameter ? lambda.Body : null;
+            // A lambda fits an Expression<TDelegate> parameter, which Expression.Call quotes.
+            match = argument is LambdaExpression lambda && methodParameter.IsInstanceOfType(lambda) ? lambda : null;
 
             return match != null;
         }

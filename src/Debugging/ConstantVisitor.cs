@@ -17,7 +17,7 @@ namespace DrabeRia.ExpressionHelpers.Debugging
             {
                 object x = Expression.Lambda(node).Compile().DynamicInvoke();
                 string str = ResolveMemberExpressionName(node);
-                return string.IsNullOrWhiteSpace(str) ? base.VisitMember(node) : (Expression)new ExtendedPropertyExpression(str, x);
+                return string.IsNullOrWhiteSpace(str) ? base.VisitMember(node) : (Expression)new ExtendedPropertyExpression(str, x, node.Type);
             }
             catch
             {

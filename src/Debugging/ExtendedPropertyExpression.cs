@@ -12,16 +12,19 @@ namespace DrabeRia.ExpressionHelpers.Debugging
     {
         private readonly string _name;
         private readonly object _value;
-        public ExtendedPropertyExpression(string name, object value)
+        private readonly Type _type;
+        public ExtendedPropertyExpression(string name, object value, Type type)
         {
             this._name = name;
             this._value = value;
+            this._type = type;
         }
         public override ExpressionType NodeType => ExpressionType.Constant;
         /// <summary>
-        /// A null captured value makes reading Type throw a NullReferenceException.
+        /// The member's own type, so a parent node rebuilt around this one still sees the operand
+        /// type it was built with, also when the value is null.
         /// </summary>
-        public override Type Type => this._value.GetType();
+        public override Type Type => this._type;
         public override bool CanReduce => false;
         public override string ToString() => $"{{{this._name}:{this._value}}}";
     }

@@ -70,10 +70,11 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
                 return Expression.AndAlso(nullLeft ?? nullRight, comparisonEquals);
             }
 
-            // Two nullable sides count as matching when both lack a value, whatever the operator.
-            var bothAreNull = Expression.AndAlso(
-                    Expression.Equal(nullCheckLeft, Expression.Constant(false)),
-                    Expression.Equal(nullCheckRight, Expression.Constant(false))
+            // When a side lacks a value, the operator lifted over the two nullable sides gives the
+            // answer, as in C#: = holds when both lack one, != when only one does, an ordering never.
+            var eitherIsNull = Expression.AndAlso(
+                    Expression.Not(Expression.AndAlso(nullLeft, nullRight)),
+                    comparisonExpression(((MemberExpression)nullCheckLeft).Expression, ((MemberExpression)nullCheckRight).Expression)
                 );
 
             var bothAreNotNull = Expression.AndAlso(
@@ -81,7 +82,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
                 comparisonEquals
             );
 
-            return Expression.OrElse(bothAreNull, bothAreNotNull);
+            return Expression.OrElse(eitherIsNull, bothAreNotNull);
         }
 
         private static bool IsNullExpression(Expression expression) {

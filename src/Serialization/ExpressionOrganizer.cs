@@ -29,7 +29,15 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
 
             var positions = _expressionString.GetPositionsOf('\'');
 
-            // Quotes are paired in order, so escaping a quote inside a constant is not possible.
+            // Inside a constant a doubled quote stands for one quote, so that pair is taken out
+            // before the rest are paired in order.
+            for (var i = 1; i + 1 < positions.Count;) {
+                if (positions[i + 1] == positions[i] + 1)
+                    positions.RemoveRange(i, 2);
+                else
+                    i = i + 2;
+            }
+
             if (positions.Count % 2 != 0)
                 throw new ArgumentException("Expression has an off number of single quote chars, unable to continue.");
 
@@ -47,16 +55,18 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
                 var substitution = Guid.NewGuid().ToString();
                 SubstitutedExpressionString = SubstitutedExpressionString.Replace(Stringify(x), Stringify(substitution));
 
-                ValueSubstitutions.Add(substitution, x);
+                ValueSubstitutions.Add(substitution, x.Replace("''", "'"));
             });
         }
 
         private void SeperateMethodArguments() {
-            // Most bracket-nested calls are replaced first; inner calls already inside a replaced
-            // outer one are skipped by the Contains check.
+            // Most bracket-nested calls are replaced first, and the longer of two at one depth, so a
+            // call that is the tail of another is not replaced inside it; inner calls already inside
+            // a replaced outer one are skipped by the Contains check.
             GetMethodPositions()
                 .Select(x => SubstitutedExpressionString.Substring(x.start, x.end - x.start))
                 .OrderByDescending(x => x.Count(y => y == '('))
+                .ThenByDescending(x => x.Length)
                 .ToList()
                 .ForEach(x => {
                     if (!SubstitutedExpressionString.Contains(x))

@@ -76,8 +76,10 @@ namespace DrabeRia.ExpressionHelpers.Serialization
             if (toProcess is UnaryExpression castProcess && castProcess.NodeType == ExpressionType.Convert && castProcess.Type.Name == "Nullable`1")
             {
                 // Nullable lifts print as Convert(value, Nullable`1); this keeps the inner value
-                // text and then walks the operand.
-                Result = Result.Replace(toProcess.ToString(), toProcess.ToString().TrimStartAndEnd("Convert(", ", Nullable`1)")); //Remove casting to nullable type
+                // text and then walks the operand. Result already had the parameter prefix removed,
+                // so the search text is stripped the same way.
+                var converted = toProcess.ToString().Replace(_param.Name + ".", "");
+                Result = Result.Replace(converted, converted.TrimStartAndEnd("Convert(", ", Nullable`1)")); //Remove casting to nullable type
                 ProcessExpression(castProcess.Operand);
             }
 
@@ -132,7 +134,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization
                     // Convert Method calls that resolve to strings into constants. 
                     // float.Parse is not supported for serialization but method returns a constant. Should be safe. 
                     var val = Expression.Lambda(methodExpression).Compile().DynamicInvoke();
-                    Result = Result.Replace(methodExpression.ToString(), $"'{val.ToString().Trim('"')}'");
+                    Result = Result.Replace(methodExpression.ToString(), $"'{val.ToString().Trim('"').Replace("'", "''")}'");
                 }
                 catch
                 {
@@ -145,14 +147,14 @@ namespace DrabeRia.ExpressionHelpers.Serialization
                 // skipped because Dictionary.Add throws on a repeated key.
                 if (c.Value != null && !_constantSubstitutions.ContainsKey(c.ToString()))
                 {
-                    _constantSubstitutions.Add(c.ToString(), $"'{c.ToString().Trim('"')}'");
+                    _constantSubstitutions.Add(c.ToString(), $"'{c.ToString().Trim('"').Replace("'", "''")}'");
                 }
             }
             else if (toProcess is MemberExpression memberExpression && TryGetObjectFromMemberExpression(memberExpression, out var methodResult))
             {
-                // Captured values become quoted text, and a null result becomes the bare word
-                // null.
-                Result = Result.Replace(toProcess.ToString(), methodResult == null ? "null" : $"'{methodResult.ToString().Trim('"')}'");
+                // Captured values become quoted text with each quote doubled, and a null result
+                // becomes the bare word null.
+                Result = Result.Replace(toProcess.ToString(), methodResult == null ? "null" : $"'{methodResult.ToString().Trim('"').Replace("'", "''")}'");
             }
             else if (toProcess is LambdaExpression lambda)
             {

@@ -41,9 +41,9 @@ namespace DrabeRia.ExpressionHelpers.Serialization
                 return Expression.Call(null, resolvedMethod, args.ChangeArrayType(resolvedMethod));
             }
 
-            // Primitive targets cannot be null, and a call that does not return bool cannot be
-            // joined with AndAlso, so these are called directly.
-            if (propertyExpression.Type.IsPrimitive || resolvedMethod.ReturnType != typeof(bool))
+            // Value-type targets cannot be compared with an object null, and a call that does not
+            // return bool cannot be joined with AndAlso, so these are called directly.
+            if (propertyExpression.Type.IsValueType || resolvedMethod.ReturnType != typeof(bool))
             {
                 return Expression.Call(propertyExpression, resolvedMethod, args.ChangeArrayType(resolvedMethod));
             }

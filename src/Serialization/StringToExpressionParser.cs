@@ -33,7 +33,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
 
         /// <summary>
         /// CurrentBuilder wraps the rest of the path so that each "?" segment can guard everything
-        /// after it, while CurrentExpression is the plain member access built so far.
+        /// after it, while CurrentExpression is the member access built so far.
         /// </summary>
         private record NullablePropertyBuilder( Func<Func<Expression , Expression> , Expression> CurrentBuilder ,
                                                 Expression CurrentExpression );
@@ -51,8 +51,8 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             // before B is accessed.
             NullablePropertyBuilder aggregatedPropertyBuilder = splitByDots.Aggregate( lazy , ProcessPropertySection );
 
-            // Only CurrentExpression reaches the lambda body, so the selector is the unguarded
-            // member chain and the conditionals from CurrentBuilder do not end up in it.
+            // CurrentExpression is the last member read inside the guards of the "?" segments
+            // before it, so the selector gives null where one of them is null.
             var selectorExpression = Expression.Lambda( aggregatedPropertyBuilder.CurrentExpression , parameterExpression );
 
             return selectorExpression;
@@ -65,8 +65,11 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             Expression propertyOrField =
                     builder.CurrentBuilder( previous => Expression.PropertyOrField( previous , propertyOrFieldName ) );
 
+            // A plain member keeps the guards before it, so the members after it are read inside
+            // them too.
             if ( !current.EndsWith( "?" ) ) {
-                return new NullablePropertyBuilder( CurrentBuilder: next => next( propertyOrField ) , CurrentExpression: propertyOrField );
+                return new NullablePropertyBuilder( CurrentBuilder: next => builder.CurrentBuilder( previous => next( Expression.PropertyOrField( previous , propertyOrFieldName ) ) ) ,
+                                                    CurrentExpression: propertyOrField );
             }
 
             // TypeAs with the member's own type yields a typed null, so Equal compares two
@@ -76,10 +79,15 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             return new NullablePropertyBuilder( CurrentBuilder: next => {
                                                     Expression expressionBody = next( propertyOrField );
 
+                                                    // A non-nullable value-type body is lifted to its
+                                                    // nullable type, as ?. does, so that TypeAs can
+                                                    // make its null.
+                                                    if ( expressionBody.Type.IsValueType && Nullable.GetUnderlyingType( expressionBody.Type ) == null ) {
+                                                        expressionBody = Expression.Convert( expressionBody , typeof( Nullable<> ).MakeGenericType( expressionBody.Type ) );
+                                                    }
+
                                                     // The null branch is cast to the body's type so that
-                                                    // both arms of Condition share one type; a
-                                                    // non-nullable value-type body would make TypeAs
-                                                    // throw.
+                                                    // both arms of Condition share one type.
                                                     Expression conditionalExpression =
                                                             Expression.Condition( Expression.Equal( propertyOrField , nullConstant ) ,
                                                                                   Expression.TypeAs( Expression.Constant( null ) , expressionBody.Type ) ,

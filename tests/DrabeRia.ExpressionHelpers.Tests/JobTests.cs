@@ -22,6 +22,8 @@ namespace DrabeRia.ExpressionHelpers.Tests {
             var selector = ExpressionParser.Parse<Car, string>("Owner?.Name").Compile();
 
             Assert.Equal(new[] { "Ann", null, "Bob", null }, All.Select(selector));
+            Assert.Equal(new int?[] { 3, null, 3, null }, All.Select(ExpressionParser.Parse<Car, int?>("Owner?.Name.Length").Compile()));
+            Assert.Equal(new int?[] { 34, null, 52, null }, All.Select(ExpressionParser.Parse<Car, int?>("Owner?.Age").Compile()));
         }
 
         [Fact]
@@ -49,6 +51,11 @@ namespace DrabeRia.ExpressionHelpers.Tests {
             var year = 2005;
 
             Assert.Equal("x => (x.Year > {year:2005})", ExpressionPrinter.PrintExpression((Expression<Func<Car, bool>>)(x => x.Year > year)));
+
+            double? none = null;
+            string missing = null;
+            Assert.Equal("x => (x.Price == {none:})", ExpressionPrinter.PrintExpression((Expression<Func<Car, bool>>)(x => x.Price == none)));
+            Assert.Equal("x => x.Make.StartsWith({missing:})", ExpressionPrinter.PrintExpression((Expression<Func<Car, bool>>)(x => x.Make.StartsWith(missing))));
         }
 
         [Fact]

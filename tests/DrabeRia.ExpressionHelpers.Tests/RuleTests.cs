@@ -18,6 +18,7 @@ namespace DrabeRia.ExpressionHelpers.Tests {
         [InlineData("Year > '2005' and (Year < '2015' or Make = 'Audi')", "Ford,Audi")]
         [InlineData("Price > '20000'", "Audi")]
         [InlineData("Price = null", "Fiat,-")]
+        [InlineData("Price != Paid", "Fiat,Audi")]
         [InlineData("Make.StartsWith('F')", "Ford,Fiat")]
         [InlineData("Drivers.Any(Age > '10')", "Fiat")]
         [InlineData("Tags.Any(this = 'red')", "Ford")]
@@ -28,6 +29,10 @@ namespace DrabeRia.ExpressionHelpers.Tests {
         [InlineData("((Year > '2005'))", "Ford,Audi")]
         [InlineData("Drivers.Any((Age > '10'))", "Fiat")]
         [InlineData("Built < DateTime.Now", "Ford,Audi,-")]
+        [InlineData("Built.Equals(Built)", "Ford,Fiat,Audi,-")]
+        [InlineData("Tags.Equals(Tags)", "Ford,Fiat,Audi,-")]
+        [InlineData("this.Made('2010')", "Ford")]
+        [InlineData("this.Has(Year > '2005')", "Ford,Audi")]
         public void QueryFilters(string query, string expected) {
             Assert.Equal(expected, Matches(ExpressionParser.Parse<Car>(query)));
         }
@@ -40,12 +45,16 @@ namespace DrabeRia.ExpressionHelpers.Tests {
         [Fact]
         public void SerializerWritesQueriesThatParseBack() {
             var lower = "ford";
+            int? year = 2005;
+            var tag = "D'Arcy";
             (Expression<Func<Car, bool>> filter, string written)[] cases = {
                 (x => x.Tags.Any(t => t == "red"), "Tags.Any(this = 'red')"),
                 (x => x.Tags.Contains("red") && x.Year > 2005, "Tags.Contains('red') And (Year > '2005')"),
                 (x => x.Make == lower.ToUpper(), "Make = 'FORD'"),
                 (x => x.Year > int.Parse("2005"), "Year > '2005'"),
                 (x => x.Make == string.Concat("F", "ord"), "Make = 'Ford'"),
+                (x => x.Year > year, "Year > '2005'"),
+                (x => x.Tags.Contains(tag) || x.Make == "D'Arcy", "Tags.Contains('D''Arcy') Or (Make = 'D''Arcy')"),
             };
 
             foreach (var (filter, written) in cases) {

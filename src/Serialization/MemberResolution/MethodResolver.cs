@@ -159,13 +159,13 @@ namespace DrabeRia.ExpressionHelpers.Serialization.MemberResolution {
         /// several matches give null.
         /// </summary>
         private static MethodInfo ReduceAmbiguousMatch( IEnumerable<MethodInfo> methodInfos , Expression[] arguments ) {
-            var singleMethodInfo = methodInfos.SingleOrDefault( x => {
+            var matchingMethodInfos = methodInfos.Where( x => {
                 var argTypes = x.GetParameters().Select( y => y.ParameterType ).ToArray();
 
                 return arguments.Select( ( el , i ) => el.Type.TypeMatch( argTypes[i] ) ).All( y => y );
-            } );
+            } ).ToList();
 
-            return singleMethodInfo;
+            return matchingMethodInfos.Count == 1 ? matchingMethodInfos[0] : null;
         }
 
         /// <summary>
