@@ -15,9 +15,9 @@ namespace DrabeRia.ExpressionHelpers.Debugging
         {
             try
             {
-                object x = Expression.Lambda(node).Compile().DynamicInvoke();
-                string str = ResolveMemberExpressionName(node);
-                return string.IsNullOrWhiteSpace(str) ? base.VisitMember(node) : (Expression)new ExtendedPropertyExpression(str, x, node.Type);
+                object value = Expression.Lambda(node).Compile().DynamicInvoke();
+                string name = ResolveMemberExpressionName(node);
+                return string.IsNullOrWhiteSpace(name) ? base.VisitMember(node) : new ExtendedPropertyExpression(name, value, node.Type);
             }
             catch
             {

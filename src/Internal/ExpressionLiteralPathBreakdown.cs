@@ -20,14 +20,14 @@ namespace DrabeRia.ExpressionHelpers.Internal
                 return expression;
 
             string[] splitArray = memberOrMethod.Split('.');
-            bool flag = false;
+            bool skipSegment = false;
             foreach (string memberMethod in splitArray)
             {
                 // This skips the segment that the static-type branch below has already read as the
                 // property name.
-                if (flag)
+                if (skipSegment)
                 {
-                    flag = false;
+                    skipSegment = false;
                     continue;
                 }
 
@@ -37,13 +37,13 @@ namespace DrabeRia.ExpressionHelpers.Internal
                     expression = Expression.PropertyOrField(expression, memberMethod);
                 else
                 {
-                    Type staticTypeName = StaticTypeHelpers.TryFindMatchingTypeByName(memberMethod);
-                    if (staticTypeName != null && memberOrMethod.Contains('.'))
+                    Type staticType = StaticTypeHelpers.TryFindMatchingTypeByName(memberMethod);
+                    if (staticType != null && memberOrMethod.Contains('.'))
                     {
                         // This always takes the second segment of the whole path, so it only lines
                         // up when the type name is the first segment, e.g. "DateTime.Now".
-                        MemberExpression memberExpression = Expression.Property(null, staticTypeName, memberOrMethod.Split('.')[1]);
-                        flag = true;
+                        MemberExpression memberExpression = Expression.Property(null, staticType, memberOrMethod.Split('.')[1]);
+                        skipSegment = true;
                         expression = memberExpression;
                     }
                     else

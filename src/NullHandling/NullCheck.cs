@@ -50,40 +50,40 @@ namespace DrabeRia.ExpressionHelpers.NullHandling
 
         private static string ResolveName(Expression expression)
         {
-            string command;
+            string name;
             switch (expression)
             {
                 case LambdaExpression lambdaExpression:
-                    command = ResolveName(lambdaExpression.Body);
+                    name = ResolveName(lambdaExpression.Body);
                     break;
                 // A Convert node appears when a value type is boxed to object, so the name is
                 // taken from the operand beneath it.
                 case UnaryExpression { NodeType: ExpressionType.Convert } unaryExpression:
-                    command = ResolveName(unaryExpression.Operand);
+                    name = ResolveName(unaryExpression.Operand);
                     break;
                 case MemberExpression memberExpression:
-                    command = memberExpression.Member.Name;
+                    name = memberExpression.Member.Name;
                     break;
                 case ConstantExpression constantExpression:
-                    command = constantExpression.Type.Name;
+                    name = constantExpression.Type.Name;
                     break;
                 // For a comparison such as "5 < count", the name comes from the side that is not a
                 // constant; if both sides are constants, this case does not match.
                 case BinaryExpression { Left: ConstantExpression, Right : not ConstantExpression } binaryExpression:
-                    command = ResolveName(binaryExpression.Right);
+                    name = ResolveName(binaryExpression.Right);
                     break;
-                case BinaryExpression { Right : ConstantExpression, Left: not ConstantExpression } binaryExpression2:
-                    command = ResolveName(binaryExpression2.Left);
+                case BinaryExpression { Right : ConstantExpression, Left: not ConstantExpression } binaryExpression:
+                    name = ResolveName(binaryExpression.Left);
                     break;
                 case MethodCallExpression methodCallExpression:
-                    command = methodCallExpression.Method.Name;
+                    name = methodCallExpression.Method.Name;
                     break;
                 default:
                     // Any other kind of node fails here, and that exception replaces the one
                     // listing the failed checks.
                     throw new Exception($"Unable to resolve the name of member from {expression.Type.Name}");
             }
-            return command;
+            return name;
         }
     }
 }

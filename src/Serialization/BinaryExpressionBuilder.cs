@@ -35,7 +35,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             return result;
         }
 
-        private static BinaryExpression CreateComparisonExpression(bool isLeft, Expression leftExpression, bool isRight, Expression rightExpression, CompareExpression comparisonExpression) {
+        private static BinaryExpression CreateComparisonExpression(bool leftIsNullable, Expression leftExpression, bool rightIsNullable, Expression rightExpression, CompareExpression comparisonExpression) {
             Expression nullLeft = null;
             Expression nullRight = null;
 
@@ -44,14 +44,14 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
 
             // A nullable side compared with literal null keeps lifted comparison; otherwise it is
             // unwrapped to Value behind a HasValue guard.
-            if (isLeft && leftExpression.Type != leftExpression.Type.ResovleNullable() && !IsNullExpression(rightExpression)) {
+            if (leftIsNullable && leftExpression.Type != leftExpression.Type.ResovleNullable() && !IsNullExpression(rightExpression)) {
                 nullCheckLeft = Expression.Property(leftExpression, nameof(Nullable<int>.HasValue));
                 nullLeft = Expression.Equal(nullCheckLeft, Expression.Constant(true));
 
                 leftExpression = Expression.Property(leftExpression, nameof(Nullable<int>.Value));
             }
 
-            if (isRight && rightExpression.Type != rightExpression.Type.ResovleNullable() && !IsNullExpression(leftExpression)) {
+            if (rightIsNullable && rightExpression.Type != rightExpression.Type.ResovleNullable() && !IsNullExpression(leftExpression)) {
                 nullCheckRight = Expression.Property(rightExpression, nameof(Nullable<int>.HasValue));
                 nullRight = Expression.Equal(nullCheckRight, Expression.Constant(true));
 
@@ -93,7 +93,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
         /// <summary>
         /// The flag is true for non-constants, meaning a path that may need a null guard.
         /// </summary>
-        private (bool isConstant, Expression expression) GetConstantOrPropertyExpression(string value) {
+        private (bool isNullable, Expression expression) GetConstantOrPropertyExpression(string value) {
             var result = ExpressionLiteralPathBreakdown.StepPath(_expressionRoot, _substitutionValues, _expressionRoot.ParameterExpression, value);
 
             if (!(result is ConstantExpression))
@@ -111,11 +111,11 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             Expression toSetAgainst = null;
             var leftIsConstant = true;
 
-            if (left is ConstantExpression leftIsLeftCast) {
-                constant = leftIsLeftCast;
+            if (left is ConstantExpression leftConstant) {
+                constant = leftConstant;
                 toSetAgainst = right;
-            } else if (right is ConstantExpression rightIsRightCast) {
-                constant = rightIsRightCast;
+            } else if (right is ConstantExpression rightConstant) {
+                constant = rightConstant;
                 toSetAgainst = left;
                 leftIsConstant = false;
             }

@@ -33,10 +33,10 @@ namespace DrabeRia.ExpressionHelpers.Serialization
 
             var propertyExpression = GetPropertyExpression(_expressionRoot, methodText);
             var args = ProcessMethodCallArguments(_expressionRoot, methodText, properties, methodName, propertyExpression);
-            var(resolvedMethod, newArgs, useExpressionType) = new MethodResolver(_expressionRoot, propertyExpression, args, methodName).GetTargetMethod();
+            var(resolvedMethod, newArgs, isExtension) = new MethodResolver(_expressionRoot, propertyExpression, args, methodName).GetTargetMethod();
             args = newArgs;
 
-            if (useExpressionType)
+            if (isExtension)
             {
                 return Expression.Call(null, resolvedMethod, args.ChangeArrayType(resolvedMethod));
             }
