@@ -42,9 +42,8 @@ namespace DrabeRia.ExpressionHelpers.Internal
                     {
                         // This always takes the second segment of the whole path, so it only lines
                         // up when the type name is the first segment, e.g. "DateTime.Now".
-                        MemberExpression memberExpression = Expression.Property(null, staticType, memberOrMethod.Split('.')[1]);
+                        expression = Expression.Property(null, staticType, memberOrMethod.Split('.')[1]);
                         skipSegment = true;
-                        expression = memberExpression;
                     }
                     else
                         throw new NotImplementedException("Unable to process expression");

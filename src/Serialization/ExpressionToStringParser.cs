@@ -85,23 +85,22 @@ namespace DrabeRia.ExpressionHelpers.Serialization
 
             else if (toProcess is BinaryExpression binaryExpression)
             {
-                var binaryToProcess = binaryExpression;
                 // When a side is the parameter itself, its name becomes "this"; the side texts are
                 // cut from the node text by the lengths of Left and Right ToString.
-                if (binaryToProcess.Left == _param || binaryToProcess.Right == _param)
+                if (binaryExpression.Left == _param || binaryExpression.Right == _param)
                 {
-                    var workingString = binaryToProcess.ToString().Trim('(', ')');
-                    var left = workingString.Substring(0, binaryToProcess.Left.ToString().Length);
-                    var right = workingString.Substring(workingString.Length - binaryToProcess.Right.ToString().Length, binaryToProcess.Right.ToString().Length);
+                    var workingString = binaryExpression.ToString().Trim('(', ')');
+                    var left = workingString.Substring(0, binaryExpression.Left.ToString().Length);
+                    var right = workingString.Substring(workingString.Length - binaryExpression.Right.ToString().Length, binaryExpression.Right.ToString().Length);
                     // The operator is what lies between the two sides, less the separating spaces.
                     var mid = workingString.Substring(left.Length + 1, workingString.Length - left.Length - right.Length - 1).Trim();
 
-                    if (binaryToProcess.Left == _param)
+                    if (binaryExpression.Left == _param)
                     {
                         left = left.Replace(_param.Name, "this");
                     }
 
-                    if (binaryToProcess.Right == _param)
+                    if (binaryExpression.Right == _param)
                     {
                         right = right.Replace(_param.Name, "this");
                     }
@@ -109,8 +108,8 @@ namespace DrabeRia.ExpressionHelpers.Serialization
                     Result = Result.Replace(workingString, left + " " + mid + " " + right);
                 }
 
-                ProcessExpression(binaryToProcess.Left);
-                ProcessExpression(binaryToProcess.Right);
+                ProcessExpression(binaryExpression.Left);
+                ProcessExpression(binaryExpression.Right);
             }
 
             else if (toProcess is MethodCallExpression methodExpression)
@@ -201,7 +200,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization
             }
 
             var constantExpression = memberExpression.Expression as ConstantExpression;
-            var val = constantExpression?.Value ?? null;
+            var val = constantExpression?.Value;
             if (val == null)
             {
                 return false;

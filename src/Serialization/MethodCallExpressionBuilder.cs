@@ -100,7 +100,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization
             {
                 // Any segment missing on the type throws, and this returns null so the next
                 // fallback can run.
-                return name.Split('.').Aggregate((Expression) expressionRoot.ParameterExpression, Expression.PropertyOrField);
+                return name.Split('.').Aggregate(expressionRoot.ParameterExpression, Expression.PropertyOrField);
             }
             catch
             {

@@ -112,13 +112,11 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
             // forever on input that no step can consume.
             while ( baseSubstituted != "" ) {
                 string currentRun = baseSubstituted;
-                currentRun = currentRun ?? "";
 
                 (BinaryConditionType? leftConditional, string afterConditional) = CheckLeftConditional( baseSubstituted );
                 baseSubstituted = afterConditional;
 
-                (Expression expression, string afterBrackets) = CheckBrackets( baseSubstituted , expressionRoot );
-                Expression bracketsExpression = expression;
+                (Expression bracketsExpression, string afterBrackets) = CheckBrackets( baseSubstituted , expressionRoot );
                 baseSubstituted = afterBrackets;
 
                 // The order matters: a bracket group is tried first, then a three-token
@@ -229,13 +227,9 @@ namespace DrabeRia.ExpressionHelpers.Serialization {
                 return (methodExpression: null , remainingString: toProcess);
             }
 
-            string targetFunctionName = firstToken;
+            toProcess = toProcess.TakeFromStart( firstToken );
 
-            toProcess = toProcess.TakeFromStart( targetFunctionName );
-
-            var mce = new MethodCallExpressionBuilder( expressionRoot , targetFunctionName , _substitutionValues );
-
-            Expression methodExpression = mce.Create();
+            Expression methodExpression = new MethodCallExpressionBuilder( expressionRoot , firstToken , _substitutionValues ).Create();
 
             return (methodExpression: methodExpression , remainingString: toProcess);
         }

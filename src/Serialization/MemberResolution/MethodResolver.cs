@@ -174,7 +174,7 @@ namespace DrabeRia.ExpressionHelpers.Serialization.MemberResolution {
         /// </summary>
         private static bool PatternMatchArguments( Expression[] arguments , MethodInfo methodInfo ) {
             try {
-                var changedTypes = arguments.ChangeArrayType( methodInfo ).ToList();
+                arguments.ChangeArrayType( methodInfo ).ToList();
 
                 return true;
             } catch {
